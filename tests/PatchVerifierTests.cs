@@ -76,13 +76,14 @@ public sealed class PatchVerifierTests : IDisposable
     [Fact]
     public void PatchThatDoesNotMatchIsRefused()
     {
-        string[] patch = SignedPatch("normal", 31);
+        // Each patch is made anew in the same files, just before it is verified.
         var refusals = new List<(int ExitCode, string Output)>
         {
             Verify("test-public.key", SignedPatch("reverse", 31), "normal", 26),
             Verify("test-public.key", SignedPatch("normal", 31), "normal", 32),
             Verify("patch-public.key", SignedPatch("normal", 31), "normal", 26),
         };
+        string[] patch = SignedPatch("normal", 31);
         File.AppendAllText(patch[2], "changed after signing");
         refusals.Add(Verify("test-public.key", patch, "normal", 26));
         Assert.All(refusals, r => Assert.True(r.ExitCode != 0 && !r.Output.Contains("Verified"), r.Output));
